@@ -11,11 +11,7 @@ namespace AcademicIntegrationService.Utilities
         public string PC_ID { get; set; } // This field equal to POI-Assign - Contract ID
 
         public string Name { get; set; }
-        /// <summary>
-        /// Splitting on single spaces means consecutive spaces yield empty entries, which shift the
-        /// positions the name parts read from.
-        /// </summary>
-        public string[] NameSplitd => Name.Split(' ');
+        public string[] NameSplitd => Name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
         /// <summary>
         /// Each name part checks for an empty Name first, because NameSplitd would throw on a null
