@@ -79,7 +79,7 @@ static class SqlServerStandIn
                 }
             }
         }
-        catch (IOException) { }
+        catch (Exception e) { Console.Error.WriteLine(e.Message); }
         finally { db?.Dispose(); }
     }
 
