@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Dapper;
 using Xunit;
@@ -19,6 +20,16 @@ namespace AcademicIntegrationService.Tests
                 OnStart(null);
                 for (int i = 0; i < 150 && !done(); i++) Thread.Sleep(200);
                 OnStop();
+            }
+        }
+
+        // Runs what the async void pass posts back, here the exception it rethrows, and keeps that exception.
+        class Capture : SynchronizationContext
+        {
+            public Exception Error;
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try { callback(state); } catch (Exception e) { Error = e; }
             }
         }
 
@@ -55,6 +66,29 @@ namespace AcademicIntegrationService.Tests
                 Assert.Equal(new object[] { "Ali", "Hasan", "Ahmad", "M", "SNGL", "Y", new DateTime(2024, 1, 5), "078", "Y" }, new[] { 0, 1, 2, 3, 4, 5, 6, 16, 17 }.Select(i => rows["E2"][columns[i]]));
                 Assert.Contains("NOT NULL constraint failed: IMS_FACULTY.PP_ID", File.ReadAllText(errorLog));
             }
+        }
+
+        [Fact]
+        public void SourceQueryFailureIsLoggedAndRethrown()
+        {
+            var context = new Capture();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            using (var erp = new SqlConnection(Program.SourceConn))
+            {
+                erp.Execute("ALTER TABLE Employees RENAME TO Staff"); // SQLite's syntax: the stand-in runs it
+                try
+                {
+                    typeof(IntegrationThread).GetMethod("ProcessTransferToPowerCampusFacultyData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new IntegrationThread(), null);
+                }
+                finally
+                {
+                    erp.Execute("ALTER TABLE Staff RENAME TO Employees");
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                }
+            }
+            Assert.Contains("no such table: Employees", Assert.IsType<SqlException>(context.Error).Message);
+            Assert.Contains("no such table: Employees", File.ReadAllText(Path.Combine(Program.LogFilePath, "error.log")));
         }
     }
 }
