@@ -5,20 +5,20 @@ namespace AcademicIntegrationService.Tests
 {
     public class FacultyTests
     {
+        static string[] Parts(string name)
+        {
+            var faculty = new Faculty { Name = name };
+            return new[] { faculty.FIRST_NAME, faculty.MIDDLE_NAME, faculty.LAST_NAME };
+        }
+
         [Fact]
         public void NamePartsAreTheFirstSecondAndFourthWords()
         {
-            var four = new Faculty { Name = "Sara Khalid Nasser Omar" };
-            Assert.Equal(new[] { "Sara", "Khalid", "Omar" }, new[] { four.FIRST_NAME, four.MIDDLE_NAME, four.LAST_NAME });
-            var three = new Faculty { Name = "Sara Khalid Nasser" };
-            Assert.Equal(new[] { "Sara", "Khalid", "" }, new[] { three.FIRST_NAME, three.MIDDLE_NAME, three.LAST_NAME });
-            var twoSpaces = new Faculty { Name = "Sara  Khalid Nasser" };
-            Assert.Equal(new[] { "Sara", "Khalid", "" }, new[] { twoSpaces.FIRST_NAME, twoSpaces.MIDDLE_NAME, twoSpaces.LAST_NAME });
-            foreach (var name in new[] { "", null })
-            {
-                var empty = new Faculty { Name = name };
-                Assert.Equal(new[] { "", "", "" }, new[] { empty.FIRST_NAME, empty.MIDDLE_NAME, empty.LAST_NAME });
-            }
+            Assert.Equal(new[] { "Sara", "Khalid", "Omar" }, Parts("Sara Khalid Nasser Omar"));
+            Assert.Equal(new[] { "Sara", "Khalid", "" }, Parts("Sara Khalid Nasser"));
+            Assert.Equal(new[] { "Sara", "Khalid", "" }, Parts("Sara  Khalid Nasser"));
+            Assert.Equal(new[] { "", "", "" }, Parts(""));
+            Assert.Equal(new[] { "", "", "" }, Parts(null));
         }
     }
 }
