@@ -211,7 +211,7 @@ static class SqlServerStandIn
         int end = sql.IndexOf('(', start.Length), depth = 0;
         do depth += sql[end] == '(' ? 1 : sql[end] == ')' ? -1 : 0; while (++end < sql.Length && depth > 0);
         var otherwise = Regex.Matches(sql.Substring(end), @"\bELSE\b", RegexOptions.IgnoreCase).Cast<Match>()
-            .FirstOrDefault(m => sql.Substring(end, m.Index).Count(ch => ch == '(') == sql.Substring(end, m.Index).Count(ch => ch == ')'));
+            .FirstOrDefault(m => { var before = sql.Substring(end, m.Index); return before.Count(ch => ch == '(') == before.Count(ch => ch == ')'); });
         using (var command = Command(db, "SELECT CASE WHEN " + sql.Substring(start.Length, end - start.Length) + " THEN 1 ELSE 0 END", parameters))
         {
             if (Convert.ToInt64(command.ExecuteScalar()) == 1)
