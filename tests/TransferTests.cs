@@ -56,14 +56,14 @@ namespace AcademicIntegrationService.Tests
                     middleWare.Query("SELECT * FROM [dbo].[IMS_FACULTY]").Cast<IDictionary<string, object>>().ToDictionary(row => (string)row["PP_ID"]);
 
                 new Service().Pass(() => faculty().Count == 2 && File.Exists(errorLog));
-                erp.Execute("UPDATE Employees SET Mobile = '078' WHERE EmployeeCode = 'E2'");
+                erp.Execute("UPDATE Employees SET Telephone = NULL WHERE EmployeeCode = 'E2'");
                 new Service().Pass(() => (string)faculty()["E2"]["REC_UPDATED"] == "Y");
 
                 var rows = faculty();
                 Assert.Equal(new[] { "E1", "E2" }, rows.Keys.OrderBy(k => k));
-                var columns = new[] { "FIRST_NAME", "MIDDLE_NAME", "LAST_NAME", "GENDER", "MARITAL_STATUS", "RETIRED", "RETIRED_DATE", "Type", "PROGRAM", "COLLEGE", "DEPARTMENT", "COUNTRY", "CITY", "NATIONALITY", "FULLPART", "EMAIL_ADDRESS", "MOBILE_NB", "REC_UPDATED" };
-                Assert.Equal(new object[] { "Sara", "Khalid", "Omar", "F", "MARR", "N", null, "Lecturer", "BSc", "Engineering", "Computing", "Jordan", "Amman", "Jordan", "Full Time", " ", "079", "N" }, columns.Select(c => rows["E1"][c]));
-                Assert.Equal(new object[] { "Ali", "Hasan", "Ahmad", "M", "SNGL", "Y", new DateTime(2024, 1, 5), "078", "Y" }, new[] { 0, 1, 2, 3, 4, 5, 6, 16, 17 }.Select(i => rows["E2"][columns[i]]));
+                var columns = new[] { "FIRST_NAME", "MIDDLE_NAME", "LAST_NAME", "GENDER", "MARITAL_STATUS", "RETIRED", "RETIRED_DATE", "Type", "PROGRAM", "COLLEGE", "DEPARTMENT", "COUNTRY", "CITY", "NATIONALITY", "FULLPART", "EMAIL_ADDRESS", "PHONE_NB", "REC_UPDATED" };
+                Assert.Equal(new object[] { "Sara", "Khalid", "Omar", "F", "MARR", "N", null, "Lecturer", "BSc", "Engineering", "Computing", "Jordan", "Amman", "Jordan", "Full Time", " ", "06", "N" }, columns.Select(c => rows["E1"][c]));
+                Assert.Equal(new object[] { "Ali", "Hasan", "Ahmad", "M", "SNGL", "Y", new DateTime(2024, 1, 5), null, "Y" }, new[] { 0, 1, 2, 3, 4, 5, 6, 16, 17 }.Select(i => rows["E2"][columns[i]]));
                 Assert.Contains("NOT NULL constraint failed: IMS_FACULTY.PP_ID", File.ReadAllText(errorLog));
             }
         }
