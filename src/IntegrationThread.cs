@@ -63,7 +63,7 @@ namespace AcademicIntegrationService
         /// Each pass reads the changed staff rows from the source, then upserts them one by one
         /// into the middleware table. It then waits an hour and repeats.
         /// </summary>
-        private async void ProcessTransferToPowerCampusFacultyData()
+        private async Task ProcessTransferToPowerCampusFacultyData()
         {
             while (true)
             {
@@ -204,7 +204,7 @@ WHERE Emps.MDT>=@mdt", new { mdt = GetDate.Date })
                     {
                         // A failure outside the per-row loop, such as a source query error, is
                         // logged and rethrown. That ends the loop, and no further hourly passes
-                        // run.
+                        // run; the rethrow faults only the loop's task, and the process stays up.
                         var eMsg = ex.GetAllMessages();
                         FileStreamWriter.WriteLineToStreamWriter(eMsg, "error");
                         throw;

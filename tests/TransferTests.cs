@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Dapper;
 using Xunit;
 
@@ -20,16 +21,6 @@ namespace AcademicIntegrationService.Tests
                 OnStart(null);
                 for (int i = 0; i < 150 && !done(); i++) Thread.Sleep(200);
                 OnStop();
-            }
-        }
-
-        // Runs what the async void pass posts back, here the exception it rethrows, and keeps that exception.
-        class Capture : SynchronizationContext
-        {
-            public Exception Error;
-            public override void Post(SendOrPostCallback callback, object state)
-            {
-                try { callback(state); } catch (Exception e) { Error = e; }
             }
         }
 
@@ -69,25 +60,22 @@ namespace AcademicIntegrationService.Tests
         }
 
         [Fact]
-        public void SourceQueryFailureIsLoggedAndRethrown()
+        public void SourceQueryFailureIsLoggedAndFaultsOnlyTheLoopsTask()
         {
-            var context = new Capture();
-            var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(context);
+            Task loop;
             using (var erp = new SqlConnection(Program.SourceConn))
             {
                 erp.Execute("ALTER TABLE Employees RENAME TO Staff"); // SQLite's syntax: the stand-in runs it
                 try
                 {
-                    typeof(IntegrationThread).GetMethod("ProcessTransferToPowerCampusFacultyData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new IntegrationThread(), null);
+                    loop = (Task)typeof(IntegrationThread).GetMethod("ProcessTransferToPowerCampusFacultyData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new IntegrationThread(), null);
                 }
                 finally
                 {
                     erp.Execute("ALTER TABLE Staff RENAME TO Employees");
-                    SynchronizationContext.SetSynchronizationContext(previous);
                 }
             }
-            Assert.Contains("no such table: Employees", Assert.IsType<SqlException>(context.Error).Message);
+            Assert.Contains("no such table: Employees", Assert.IsType<SqlException>(loop.Exception.InnerException).Message);
             Assert.Contains("no such table: Employees", File.ReadAllText(Path.Combine(Program.LogFilePath, "error.log")));
         }
     }
