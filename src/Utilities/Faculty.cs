@@ -11,19 +11,19 @@ namespace AcademicIntegrationService.Utilities
         public string PC_ID { get; set; } // This field equal to POI-Assign - Contract ID
 
         public string Name { get; set; }
-        public string[] NameSplitd => Name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        public string[] NameParts => Name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
         /// <summary>
-        /// Each name part checks for an empty Name first, because NameSplitd would throw on a null
+        /// Each name part checks for an empty Name first, because NameParts would throw on a null
         /// Name.
         /// </summary>
-        public string FIRST_NAME => string.IsNullOrEmpty(Name) ? string.Empty : NameSplitd.Length >= 1 ? NameSplitd[0] : string.Empty;
-        public string MIDDLE_NAME => string.IsNullOrEmpty(Name) ? string.Empty : NameSplitd.Length >= 2 ? NameSplitd[1] : string.Empty;
+        public string FIRST_NAME => string.IsNullOrEmpty(Name) ? string.Empty : NameParts.Length >= 1 ? NameParts[0] : string.Empty;
+        public string MIDDLE_NAME => string.IsNullOrEmpty(Name) ? string.Empty : NameParts.Length >= 2 ? NameParts[1] : string.Empty;
         /// <summary>
         /// The last name is the fourth space-separated word. "A B C D" gives first A, middle B,
         /// last D, and "A B C" gives an empty last name.
         /// </summary>
-        public string LAST_NAME => string.IsNullOrEmpty(Name) ? string.Empty : NameSplitd.Length >= 4 ? NameSplitd[3] : string.Empty;
+        public string LAST_NAME => string.IsNullOrEmpty(Name) ? string.Empty : NameParts.Length >= 4 ? NameParts[3] : string.Empty;
         
         public string Type { get; set; }
         public string PROGRAM { get; set; }
