@@ -8,7 +8,6 @@ using AcademicIntegrationService.Utilities;
 using Dapper;
 using DALTATOArchitectureBase.ExtensionMethods;
 using DALTATO.Utilities;
-using System.Runtime.CompilerServices;
 
 namespace AcademicIntegrationService
 {
